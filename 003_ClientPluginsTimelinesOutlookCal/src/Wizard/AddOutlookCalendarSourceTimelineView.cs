@@ -1,0 +1,18 @@
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    /// <summary>
+    /// Interaction logic for AddOutlookCalendarSourceTimelineView.xaml
+    /// </summary>
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        /// <summary>
+        /// Loads the XAML content, which defines an empty view.
+        /// </summary>
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
