@@ -2,7 +2,11 @@
 //   example <command> --plugin NAME [--content DIR] [--data DIR] [--assembly-dir DIR] [--set KEY=VALUE]... [options]
 using System.Reflection;
 using Finkit.ManicTime.Client.Host;
+using ManicTime.Client.Plugins.WhatsApp;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Plugins.EdgeChromium;
 
 var command = args.Length > 0 ? args[0] : "";
 var options = new List<KeyValuePair<string, string>>();
@@ -22,7 +26,15 @@ foreach (var setting in options.Where(o => o.Key == "set"))
 switch (command)
 {
     case "document" when Option("process") != null:
-        PrintDocument(Option("process"), Option("title", ""), Option("pid"), Option("hwnd"), Option("version"));
+        try
+        {
+            PrintDocument(Option("process"), Option("title", ""), Option("pid"), Option("hwnd"), Option("version"));
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"{Option("process")}: stopped at {e.GetType().Name}: {e.Message}");
+            return 1;
+        }
         break;
     case "document":
         // Without --process, each line of standard input is "PROCESS<TAB>TITLE[<TAB>PID[<TAB>HWND[<TAB>VERSION]]]"
@@ -36,8 +48,17 @@ switch (command)
                 PrintDocument(c[0], c[1] ?? "", c[2], c[3], c[4]);
         }
         break;
+    case "whatsapp-chat":
+        var chat = host.Services.GetServices<IDocumentRetreiver>().OfType<WhatsAppRetriever>().Single()
+            .GetDocumentFromProcess(nint.Parse(Option("hwnd")));
+        Console.WriteLine($"window {Option("hwnd")}: group {(chat.DocumentGroupName == null ? "(none)" : $"\"{chat.DocumentGroupName}\"")}");
+        break;
+    case "edge-rules":
+        var automation = new EdgeChromium92UrlRetreiver.EdgeChromiumAutomation(host.Services.GetRequiredService<ILoggerFactory>());
+        Console.WriteLine($"window {Option("hwnd")}: five-pane path {(automation.TestRules(nint.Parse(Option("hwnd"))) ? "matches" : "does not match")}");
+        break;
     default:
-        Console.Error.WriteLine("commands: document");
+        Console.Error.WriteLine("commands: document, whatsapp-chat, edge-rules");
         return 2;
 }
 return 0;

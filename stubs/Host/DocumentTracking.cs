@@ -40,3 +40,21 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public int CallOrder { get; set; }
     }
 }
+
+namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking
+{
+    /// <summary>A retriever that reads a window's document through UI Automation.</summary>
+    public interface IAutomationDocumentRetreiver
+    {
+        bool TestRules(IntPtr windowHandle);
+        ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocumentFromProcess(IntPtr windowHandle);
+    }
+}
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.Data
+{
+    // Holds the host's namespace that the plug-ins import; they call nothing in it.
+    internal static class NamespaceMarker
+    {
+    }
+}
