@@ -75,10 +75,9 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
                 if (activity.SubjectIconName != null && activity.SubjectIcon == null)
                     activity.SubjectIcon = GlobalResourceCache.Instance.GetIcon(activity.SubjectIconName);
 
-                // Lists longer than 1000 are cut to their first 999 entries; lists of exactly 1000
-                // are kept whole.
+                // Lists longer than 1000 are cut to their first 1000 entries.
                 if (activity.SubActivities.Length > 1000)
-                    activity.SubActivities = activity.SubActivities[..999];
+                    activity.SubActivities = activity.SubActivities[..1000];
 
                 yield return activity;
             }

@@ -20,6 +20,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
+    public const string RemoteConnectionPropertyKey = "RemoteConnectionPropertyKey";
+
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Credentials _credentials;
     private readonly Office365CalendarService _office365CalendarService;

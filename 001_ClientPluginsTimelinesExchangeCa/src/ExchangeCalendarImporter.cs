@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
-using Exchange365WS;
+using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.Exchange365WS;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins.Importing.Models;
 using Finkit.ManicTime.ClientPluginsBase.Timelines.Office365Calendar;
@@ -20,6 +20,7 @@ using Finkit.ManicTime.Shared.Settings;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using System.Diagnostics;
+using Activity = Finkit.ManicTime.Plugins.Activities.Activity;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -64,7 +65,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// When singleCalendar is true every calendar shares one fixed group; otherwise each
         /// calendar gets its own group named after it.
         /// </summary>
-        private static Activity[] ToActivities(this CalendarWithItems[] calendars, Func<Activity> getNewActivity, Func<Group> getNewGroup, DateTime from, DateTime to, TimeSpan dayStartShift, Office365TimeZone timeZone, bool singleCalendar)
+        internal static Activity[] ToActivities(this CalendarWithItems[] calendars, Func<Activity> getNewActivity, Func<Group> getNewGroup, DateTime from, DateTime to, TimeSpan dayStartShift, Office365TimeZone timeZone, bool singleCalendar)
         {
             var activities = new List<Activity>();
             // Times are converted with the mailbox's own time zone setting, not the machine's; an

@@ -14,5 +14,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         // Activity timeline type
         public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+
+        // How often the host refreshes a timeline unless its wizard sets another interval
+        public static readonly TimeSpan DefaultUpdateInterval = TimeSpan.FromMinutes(5);
     }
 }

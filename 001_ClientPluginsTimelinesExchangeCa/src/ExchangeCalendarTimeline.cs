@@ -4,6 +4,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 public class ExchangeCalendarTimeline : Timeline
 {
+    public const string TimelineSourceType = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+
     public int Color 
     {
         get => GetPropertyValueOrDefault<int>(nameof(Color));

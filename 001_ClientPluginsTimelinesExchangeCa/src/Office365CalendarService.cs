@@ -7,7 +7,10 @@ using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Time;
 using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -55,6 +58,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 yield return new CalendarWithItems(calendar, calendarItems);
             }
+        }
+
+        /// <summary>
+        /// The signed-in account's events between the two UTC times as activities, from the calendars
+        /// picked without a timeline, in one group.
+        /// </summary>
+        public Activity[] GetActivities(Office365Credentials credentials, DateTime fromUtc, DateTime toUtc)
+        {
+            var from = fromUtc.ToLocalTime();
+            var to = toUtc.ToLocalTime();
+            var calendars = GetSelectedCalendarsWithItems(from, to).ToArrayAsync().Result;
+            var timeZone = GetTimezoneSetting().Result;
+            return calendars.ToActivities(() => new SingleGroupActivity(), () => new Group(), from, to,
+                (TimeSpan)DayStartShift.Current, timeZone, true);
         }
 
         public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null)

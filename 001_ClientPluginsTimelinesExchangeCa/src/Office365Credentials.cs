@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Shared.AppSettings;
 using Microsoft.Identity.Client;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -105,6 +107,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // bits.
             SerializedTokenCache = timeline.SerializedTokenCache.Select(a => (byte)a).ToArray();
             SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
+        }
+
+        /// <summary>
+        /// True while the credentials hold an access token
+        /// </summary>
+        public bool IsValidConnection(IPE ipe, GlobalAppSettings globalAppSettings)
+        {
+            return !string.IsNullOrEmpty(AccessToken);
         }
     }
 }

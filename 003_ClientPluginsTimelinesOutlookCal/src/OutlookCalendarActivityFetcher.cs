@@ -28,6 +28,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             _globalAppSettings = globalAppSettings;
         }
 
+        /// <summary>
+        /// When the timeline's data starts: the earliest event of its calendars.
+        /// </summary>
+        public DateTime? GetStartTime(Finkit.ManicTime.Plugins.Timelines.Timeline timeline)
+        {
+            return OutlookCalendarImporter.GetStartTime(((OutlookCalendarTimeline)timeline).OutlookCalendars);
+        }
+
         public IEnumerable<Activity> Enumerate(
             Finkit.ManicTime.Plugins.Timelines.Timeline timeline,
             int startDate,

@@ -130,44 +130,7 @@ public static class OutlookCalendarImporter
 
         try
         {
-            try
-            {
-                try
-                {
-                    // This will throw a COMException exception when Outlook is not running
-                    outlookApp = MarshalEx.GetActiveObject("Outlook.Application");
-                }
-                catch (System.IO.FileNotFoundException ex)
-                {
-                    // The Outlook.Application ProgID is not installed
-
-                    if (!ex.Message.Contains("0x80040154"))
-                    {
-                        // unexpected
-                        throw;
-                    }
-
-                    // Log it
-                    ApplicationLog.WriteError(ex);
-
-                    // A retry here that throws COMException falls through to the outer handler,
-                    // which creates a new instance.
-                    outlookApp = MarshalEx.GetActiveObject("Outlook.Application");
-                }
-            }
-            catch (COMException ex)
-            {
-                // log it
-                ApplicationLog.WriteError(ex);
-
-                // The ProgID was installed but Outlook is not running - use CreateInstance 
-                // method to start outlook.exe and return an instance of it.
-
-                // If Outlook is not installed you will get a "COMException was 
-                // unhandled... class not registered error"
-
-                outlookApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
-            }
+            outlookApp = GetOutlookApplication();
 
             object session = InvokeHelper(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
             List<Activity> outlookEvents = new List<Activity>();
@@ -218,12 +181,11 @@ public static class OutlookCalendarImporter
                 var outlookGroupsUsed = new Dictionary<string, Group>();
 
                 var group = getNewGroup();
-                // DisplayKey is copied here before DisplayName is set, so it takes whatever
-                // DisplayName getNewGroup returned.
-                group.DisplayKey = group.DisplayName;
                 group.Color = outlookCalendar.Color;
                 group.SourceId = outlookCalendar.OutlookCalendarId;
                 group.DisplayName = outlookCalendar.Name;
+                // DisplayKey is copied once DisplayName holds the calendar's name.
+                group.DisplayKey = group.DisplayName;
                 // Each calendar replaces the previous default group, so items with no matching
                 // category fall back to the calendar they came from.
                 groups.SetDefaultGroup(group);
@@ -327,6 +289,96 @@ public static class OutlookCalendarImporter
             Marshal.ReleaseComObject(session);
 
             return outlookEvents.ToArray();
+        }
+        finally
+        {
+            if (outlookApp != null)
+                Marshal.ReleaseComObject(outlookApp);
+        }
+    }
+
+    /// <summary>
+    /// The running mail client, or a new instance of it when it is not running.
+    /// </summary>
+    private static object GetOutlookApplication()
+    {
+        try
+        {
+            try
+            {
+                // This will throw a COMException exception when Outlook is not running
+                return MarshalEx.GetActiveObject("Outlook.Application");
+            }
+            catch (System.IO.FileNotFoundException ex)
+            {
+                // The Outlook.Application ProgID is not installed
+
+                if (!ex.Message.Contains("0x80040154"))
+                {
+                    // unexpected
+                    throw;
+                }
+
+                // Log it
+                ApplicationLog.WriteError(ex);
+
+                // A retry here that throws COMException falls through to the outer handler,
+                // which creates a new instance.
+                return MarshalEx.GetActiveObject("Outlook.Application");
+            }
+        }
+        catch (COMException ex)
+        {
+            // log it
+            ApplicationLog.WriteError(ex);
+
+            // The ProgID was installed but Outlook is not running - use CreateInstance 
+            // method to start outlook.exe and return an instance of it.
+
+            // If Outlook is not installed you will get a "COMException was 
+            // unhandled... class not registered error"
+
+            return Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+        }
+    }
+
+    /// <summary>
+    /// When the calendars' data starts: the start of their earliest event, null when they have none.
+    /// </summary>
+    public static DateTime? GetStartTime(List<OutlookCalendar> outlookCalendars)
+    {
+        object outlookApp = null;
+
+        try
+        {
+            outlookApp = GetOutlookApplication();
+            object session = InvokeHelper(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+            object exNameSpace = InvokeHelper(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
+            DateTime? earliest = null;
+
+            foreach (var outlookCalendar in outlookCalendars)
+            {
+                object events = outlookCalendar.OutlookCalendarId == null
+                    ? InvokeHelper(exNameSpace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, OlDefaultFolders.olFolderCalendar)
+                    : InvokeHelper(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
+                var items = InvokeHelper(events, "Items", System.Reflection.BindingFlags.InvokeMethod);
+                InvokeHelper(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
+
+                dynamic item = InvokeHelper(items, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
+                if (item != null)
+                {
+                    DateTime start = (DateTime)InvokeHelper(item, "Start", System.Reflection.BindingFlags.GetProperty);
+                    if (earliest == null || start < earliest)
+                        earliest = start;
+                    Marshal.ReleaseComObject(item);
+                }
+                Marshal.ReleaseComObject(items);
+                Marshal.ReleaseComObject(events);
+            }
+            Marshal.ReleaseComObject(exNameSpace);
+            Marshal.ReleaseComObject(session);
+
+            return earliest;
         }
         finally
         {

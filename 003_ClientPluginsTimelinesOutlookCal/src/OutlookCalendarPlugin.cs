@@ -22,7 +22,7 @@ public class OutlookCalendarPlugin
     // ReSharper disable once InconsistentNaming
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
-    public OutlookCalendarPlugin(ITimelineCommandService timelineCommandService, IPluginContext pluginContext)
+    public OutlookCalendarPlugin(ITimelineCommandService timelineCommandService, IPluginContext pluginContext, OutlookCalendarActivityFetcher fetcher)
     {
 // ReSharper disable once StringLiteralTypo
         var translator = pluginContext.CreateTranslator("Timelines/OutlookCalendar");
@@ -32,7 +32,7 @@ public class OutlookCalendarPlugin
         timelineType.DataSources.Add(TimelineTypeName);
 
         // The default display name is the type name string itself.
-        timelineType.GetDefaultDisplayName = () => timelineType.TimelineType;
+        timelineType.GetDefaultDisplayName = () => timelineType.Name;
 
         timelineType.IsLoginRequired = () => false;
 
@@ -42,8 +42,6 @@ public class OutlookCalendarPlugin
         {
             try
             {
-                var fetcher = new OutlookCalendarActivityFetcher();
-
                 return fetcher.GetStartTime(timeline);
             }
             catch (Exception)

@@ -7,8 +7,8 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
 {
     public void ConfigureServices(IServiceCollection services)
     {
-        // Both are registered as single shared instances, though the start-time lambda constructs
-        // its own fetcher.
+        // Both are registered as single shared instances; the plugin's start-time lambda uses the
+        // registered fetcher.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
     }

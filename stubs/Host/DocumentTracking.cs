@@ -50,11 +50,3 @@ namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTrack
         ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocumentFromProcess(IntPtr windowHandle);
     }
 }
-
-namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.Data
-{
-    // Holds the host's namespace that the plug-ins import; they call nothing in it.
-    internal static class NamespaceMarker
-    {
-    }
-}

@@ -22,16 +22,55 @@ namespace Finkit.ManicTime.Shared.Plugins
 
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
-    public class PluginContext
+    using Finkit.ManicTime.Plugins;
+    using Finkit.ManicTime.Plugins.Timelines;
+    using Finkit.ManicTime.Shared.Plugins.ComponentModel.Registry;
+
+    /// <summary>What the host tells a plug-in of itself, and the host's calls a plug-in makes through it.</summary>
+    public class PluginContext : global::ManicTime.Application.Plugins.PluginContext.Context.IPluginContext
     {
-        public PluginContext(string assemblyDir, string contentDir)
+        private readonly Registry _registry;
+
+        public PluginContext(string spec, string assemblyDir, string contentDir, Registry registry)
         {
+            Spec = spec;
             AssemblyDir = assemblyDir;
             ContentDir = contentDir;
+            _registry = registry;
         }
 
+        public string Spec { get; }
         public string AssemblyDir { get; }
         public string ContentDir { get; }
+
+        public ITranslator CreateTranslator(string path) => new Translator();
+
+        public void AddTimelineType<T>(TimelineType timelineType, Func<T> create,
+            Action<T, Func<Task>> setRefreshTimeline,
+            Action<T, Func<DateTime?>> setGetLastRefreshTime,
+            Action<T, Action<double>> setCurrentDownloadProgress,
+            Action<T, Func<DateTime?>> setGetEarliestDataTimestamp,
+            Action<T, Func<DateTime?>> setGetLatestDataTimestamp) where T : Timeline
+        {
+            _registry.RegisterTimeline(timelineType);
+            _registry.RegisterTimelineFactory(timelineType.Name, () =>
+            {
+                var timeline = create();
+                DateTime? lastRefresh = null;
+                setRefreshTimeline(timeline, () => { lastRefresh = DateTime.Now; return Task.CompletedTask; });
+                setGetLastRefreshTime(timeline, () => lastRefresh);
+                setCurrentDownloadProgress(timeline, _ => { });
+                setGetEarliestDataTimestamp(timeline, () => null);
+                setGetLatestDataTimestamp(timeline, () => null);
+                return timeline;
+            });
+        }
+    }
+
+    /// <summary>The host's translations are not here: a key stands for its text.</summary>
+    public class Translator : ITranslator
+    {
+        public string GetTranslation(string key) => key;
     }
 }
 
@@ -61,6 +100,8 @@ namespace Finkit.ManicTime.Shared.AppSettings
             lock (_lock)
                 return new Snapshot(new Dictionary<string, object>(_values), _dataDir);
         }
+
+        public IGlobalAppSettingsSnapshot GetSnapshot(object scope, bool refresh) => GetSnapshot();
 
         public void Set(string key, object value)
         {

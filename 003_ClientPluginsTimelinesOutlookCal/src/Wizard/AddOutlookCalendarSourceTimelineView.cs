@@ -1,3 +1,4 @@
+using System;
 using Finkit.ManicTime.Client.Main.Views;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
@@ -7,6 +8,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
     /// </summary>
     public partial class AddOutlookCalendarSourceTimelineView : ViewControl
     {
+        /// <summary>
+        /// Called when the view changes data outside the timeline editor.
+        /// </summary>
+        public Action EventHandler { get; set; }
+
         /// <summary>
         /// Loads the XAML content, which defines an empty view.
         /// </summary>
