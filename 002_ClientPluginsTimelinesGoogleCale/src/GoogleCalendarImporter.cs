@@ -35,9 +35,9 @@ public class GoogleCalendarImporter(
             
             return calendarEventGroup.CalendarEvents
                 .Where(@params => @params.IsAllDay
-                                  || @params.StartTime.DateTime.FromUnshiftedDateTime() < from.AsStartDate(dayStartShift)
+                                  || @params.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift)
                                   &&
-                                  @params.EndTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift))
+                                  @params.EndTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
                 .Select(@params => SelectActivity(@params, group));
 
             Activity SelectActivity(CalendarEvent calendarEvent, Group group)
@@ -64,10 +64,10 @@ public class GoogleCalendarImporter(
                 } else
                 {
                     // An all-day event spans the whole requested range, whatever dates the event
-                    // itself has.
+                    // itself has, and is inactive so it does not count as tracked time.
                     activity.StartTime = from;
                     activity.EndTime = to;
-                    activity.IsActive = true;
+                    activity.IsActive = false;
                 }
 
                 return activity;

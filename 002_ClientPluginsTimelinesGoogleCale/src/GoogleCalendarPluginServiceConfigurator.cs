@@ -15,5 +15,6 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
+        services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
     }
 }

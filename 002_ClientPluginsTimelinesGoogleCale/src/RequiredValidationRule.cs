@@ -17,7 +17,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // A string form of exactly 3 characters still takes this branch.
             if (inputType.ToString().Length <= 3)
             {
-                result = new ValidationResult(true, "Bigger than 3 symbols value expected");
+                result = new ValidationResult(false, "Bigger than 3 symbols value expected");
             }
 
             return result;

@@ -80,8 +80,9 @@ namespace Finkit.ManicTime.ClientPluginsBase.Timelines.Office365Calendar
 
 namespace Finkit.ManicTime.Common.Info
 {
-    internal static class NamespaceMarker
+    public static class TimelineSourceTypes
     {
+        public const string GoogleCalendar = "ManicTime/GoogleCalendar";
     }
 }
 

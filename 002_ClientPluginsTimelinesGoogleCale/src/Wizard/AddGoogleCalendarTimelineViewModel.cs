@@ -4,17 +4,17 @@ using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Info;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Info;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Plugins.Timelines;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3.Data;
-using Oblatix.ManicTime.Shared.Checks;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Checks;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
