@@ -175,7 +175,8 @@ void PrintRegistrations()
     foreach (var name in host.Registry.TimelineFactories.Keys)
     {
         var timeline = host.CreateTimeline(name);
-        Console.WriteLine($"timeline factory: {name} makes {timeline.GetType().Name}, default display name {timeline.DefaultDisplayName}");
+        var start = host.Registry.TimelineTypes.GetValueOrDefault(name)?.GetStartTime?.Invoke(timeline);
+        Console.WriteLine($"timeline factory: {name} makes {timeline.GetType().Name}, default display name {timeline.DefaultDisplayName}, data starts {start?.ToString() ?? "(unknown)"}");
     }
     foreach (var (name, create) in host.Registry.EntityFactories)
         Console.WriteLine($"entity factory: {name} makes {create().GetType().Name}");
