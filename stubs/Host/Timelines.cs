@@ -95,13 +95,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
             AllowMultipleInstances = allow;
             return this;
         }
-
-        /// <summary>The host's new-timeline page asks each handler for its views.</summary>
-        public async Task RaiseNewTimelinePageViewPart(NewTimelinePageViewPartArgs args)
-        {
-            if (NewTimelinePageViewPart != null)
-                await NewTimelinePageViewPart(args);
-        }
     }
 
     public interface ITimelineEditorWindow

@@ -49,8 +49,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public abstract WizardModel<T> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
