@@ -32,14 +32,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
         {
             TimelineType = timelineType;
-            TypeName = typeName;
-            GenericTypeName = genericTypeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
-        public string TypeName { get; }
-        public string GenericTypeName { get; }
         public string DefaultDisplayName => _getDefaultDisplayName(this);
         public ConcurrentDictionary<string, object> Properties { get; } = new();
         public string TimelineKey { get; set; } = Guid.NewGuid().ToString();
@@ -72,7 +68,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public TimelineType(string name, string displayName, string description, Func<Timeline, string> getTimelineDisplayName)
         {
             Name = name;
-            Description = description;
             GetDefaultDisplayName = () => displayName;
         }
 
@@ -82,7 +77,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         }
 
         public string Name { get; }
-        public string Description { get; }
         public bool AllowMultipleInstances { get; private set; }
         public List<string> DataSources { get; } = new();
         public Func<string> GetDefaultDisplayName { get; set; }
@@ -148,7 +142,6 @@ namespace Finkit.ManicTime.Plugins.Activities
     public class ActivityType(string name, string displayName, Func<Activity> create)
     {
         public string Name { get; } = name;
-        public string DisplayName { get; } = displayName;
         public Func<Activity> Create { get; } = create;
     }
 }
