@@ -33,7 +33,7 @@ public class AutomationPath
 
     public bool TestPath(IntPtr windowHandle)
     {
-        return FindLastElement(windowHandle) != null;
+        return ReadLastElement(windowHandle, element => true);
     }
 
     /// <summary>
@@ -41,33 +41,32 @@ public class AutomationPath
     /// </summary>
     public Uri GetUrlValue(IntPtr windowHandle)
     {
-        var element = FindLastElement(windowHandle);
-        if (element != null
-            && element.TryGetCurrentPattern(ValuePattern.Pattern, out object pattern)
+        return ReadLastElement(windowHandle, element =>
+            element.TryGetCurrentPattern(ValuePattern.Pattern, out object pattern)
             && pattern is ValuePattern valuePattern
-            && Uri.TryCreate(valuePattern.Current.Value, UriKind.Absolute, out var url))
-        {
-            return url;
-        }
-        return null;
+            && Uri.TryCreate(valuePattern.Current.Value, UriKind.Absolute, out var url)
+                ? url
+                : null);
     }
 
     public string GetNameValue(IntPtr windowHandle)
     {
-        return FindLastElement(windowHandle)?.Current.Name;
+        return ReadLastElement(windowHandle, element => element.Current.Name);
     }
 
-    private AutomationElement FindLastElement(IntPtr windowHandle)
+    /// <summary>Reads the last element of the path, within the same guard as the walk: a failure is logged and gives the default.</summary>
+    private T ReadLastElement<T>(IntPtr windowHandle, Func<AutomationElement, T> read)
     {
         try
         {
             var window = AutomationElement.FromHandle(windowHandle);
-            return _rules.Length > 0 && _rules[0].Matches(window) ? Find(window, 1) : null;
+            var element = _rules.Length > 0 && _rules[0].Matches(window) ? Find(window, 1) : null;
+            return element != null ? read(element) : default;
         }
         catch (Exception e)
         {
             _logger.LogError(e, "UI Automation path failed for window {WindowHandle}", windowHandle);
-            return null;
+            return default;
         }
     }
 

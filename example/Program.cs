@@ -23,12 +23,14 @@ string Option(string name, string fallback = null) => options.LastOrDefault(o =>
 
 var assembly = Assembly.Load(Option("plugin", "CustomTitle"));
 var work = Path.Combine(Path.GetTempPath(), "plugins-example");
+var startSettings = options.Where(o => o.Key == "set").Select(o => Setting(o.Value)).ToList();
 using var host = new PluginHost(assembly,
-    Option("assembly-dir", Path.GetDirectoryName(assembly.Location)),
-    Option("content", Path.Combine(work, "content")),
-    Option("data", Path.Combine(work, "data")));
-foreach (var setting in options.Where(o => o.Key == "set"))
-    Set(setting.Value);
+    Path.GetFullPath(Option("assembly-dir", Path.GetDirectoryName(assembly.Location))),
+    Path.GetFullPath(Option("content", Path.Combine(work, "content"))),
+    Path.GetFullPath(Option("data", Path.Combine(work, "data"))),
+    startSettings);
+foreach (var (key, value) in startSettings)
+    Console.WriteLine($"set {key} = {value}");
 
 try
 {
@@ -66,7 +68,7 @@ try
             break;
         case "fetch":
             foreach (var timeline in Timelines())
-                foreach (var activity in host.ActivityFetcher.Enumerate(timeline, int.Parse(Option("from")), int.Parse(Option("to") ?? Option("from"))))
+                foreach (var activity in host.ActivityFetcher.Enumerate(timeline, DayNumber(Option("from")), DayNumber(Option("to") ?? Option("from"))))
                     PrintActivity(activity);
             break;
         case "import":
@@ -95,6 +97,15 @@ catch (Exception e)
 return 0;
 
 static DateTime Date(string date) => DateTime.ParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture);
+
+// The host numbers days from DateTime.MinValue.
+static int DayNumber(string date) => (Date(date) - DateTime.MinValue).Days;
+
+static KeyValuePair<string, object> Setting(string keyValue)
+{
+    var (key, value) = (keyValue[..keyValue.IndexOf('=')], keyValue[(keyValue.IndexOf('=') + 1)..]);
+    return new(key, bool.TryParse(value, out var flag) ? flag : value);
+}
 
 // Timelines as the host keeps them, one JSON file each (--timeline, repeatable): "DisplayName" and
 // "TimelineKey" are the host's own fields; every other member goes into the timeline's properties
@@ -132,6 +143,11 @@ List<Timeline> Timelines()
 
 void LoadDay(List<Timeline> timelines, DateTime from, DateTime to)
 {
+    if (timelines.Count == 0)
+    {
+        Console.WriteLine("no timelines to load (--timeline)");
+        return;
+    }
     var pending = new HashSet<Timeline>(timelines);
     var done = new ManualResetEventSlim();
     host.DayViewLoader.BeginLoad(timelines.ToDictionary(t => t, t => (object)null), from, to, (results, error) =>
@@ -194,8 +210,8 @@ void PrintRegistrations()
 
 void Set(string keyValue)
 {
-    var (key, value) = (keyValue[..keyValue.IndexOf('=')], keyValue[(keyValue.IndexOf('=') + 1)..]);
-    host.Settings.Set(key, bool.TryParse(value, out var flag) ? flag : value);
+    var (key, value) = Setting(keyValue);
+    host.Settings.Set(key, value);
     Console.WriteLine($"set {key} = {value}");
 }
 

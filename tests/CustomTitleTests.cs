@@ -18,7 +18,8 @@ public class CustomTitleTests : IDisposable
         }
     }
 
-    private PluginHost Load() => new(typeof(CustomTitlePlugin).Assembly, _dir["asm"], _dir["content"], _dir["data"]);
+    private PluginHost Load(params KeyValuePair<string, object>[] settings) =>
+        new(typeof(CustomTitlePlugin).Assembly, _dir["asm"], _dir["content"], _dir["data"], settings);
 
     private static string Name(PluginHost host, string process, string title, nint window = 1) =>
         host.GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, WindowHandle = window, ProcessId = 1 })?.DocumentName;
@@ -93,8 +94,7 @@ public class CustomTitleTests : IDisposable
         _dir.Write("config/Microsoft/Windows/Recent/AutomaticDestinations/a.automaticDestinations-ms",
             "2026-01-01T00:00:00Z\t/old/notes.txt\n2026-02-01T00:00:00Z\t/new/notes.txt\n2026-03-01T00:00:00Z\t/new/other.txt\n");
         _dir.Write("content/CustomTitles.txt", "notepad\t(.*) - Notepad\n");
-        using var host = Load();
-        host.Settings.Set(PluginConstants.JumpListPluginEnabledSettingKey, true);
+        using var host = Load(new KeyValuePair<string, object>(PluginConstants.JumpListPluginEnabledSettingKey, true));
         Assert.Equal("/new/notes.txt", Name(host, "notepad", "notes.txt - Notepad", 1));
         host.Settings.Set(PluginConstants.JumpListPluginEnabledSettingKey, false);
         Assert.Equal("notes.txt", Name(host, "notepad", "notes.txt - Notepad", 2));

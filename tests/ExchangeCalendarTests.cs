@@ -17,6 +17,7 @@ namespace Tests;
 public class ExchangeCalendarTests : IDisposable
 {
     private static readonly DateTime Day = new(2026, 12, 16);
+    private static readonly int DayNumber = (Day - DateTime.MinValue).Days;
     private readonly GraphServer.GraphServer _server = new(Path.Combine(AppContext.BaseDirectory, "Data", "graph.json"));
     private readonly PluginHost _host;
 
@@ -75,7 +76,7 @@ public class ExchangeCalendarTests : IDisposable
         var day = LoadDay(timeline).Results[timeline].Activities;
         Assert.Equal(new[] { (Local(10), Local(10) + TimeSpan.FromMinutes(30)), (Local(8), Local(11)) }, day.Select(a => (a.StartTime, a.EndTime)));
 
-        var fetched = _host.ActivityFetcher.Enumerate(timeline, 20261216, 20261217).ToArray();
+        var fetched = _host.ActivityFetcher.Enumerate(timeline, DayNumber, DayNumber + 1).ToArray();
         Assert.Equal(new[] { "Standup (Room 1)", "Review" }, fetched.Select(a => a.DisplayName));
     }
 
@@ -84,7 +85,7 @@ public class ExchangeCalendarTests : IDisposable
     {
         var timeline = _host.CreateTimeline(ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
         Assert.Null(LoadDay(timeline).Results[timeline]);
-        Assert.Empty(_host.ActivityFetcher.Enumerate(timeline, 20261216, 20261217));
+        Assert.Empty(_host.ActivityFetcher.Enumerate(timeline, DayNumber, DayNumber + 1));
         var (results, error) = LoadDay();
         Assert.Empty(results);
         Assert.IsType<ArgumentException>(error);

@@ -75,7 +75,8 @@ public class GoogleCalendarTests : IDisposable
     [Fact]
     public void FetchGivesNewestDayFirstAndLatestEndFirstWithinADay()
     {
-        var fetched = _host.ActivityFetcher.Enumerate(Timeline("work"), 20261215, 20261217, null).ToArray();
+        var from = (new DateTime(2026, 12, 15) - DateTime.MinValue).Days;
+        var fetched = _host.ActivityFetcher.Enumerate(Timeline("work"), from, from + 2, null).ToArray();
         Assert.Equal(new[] { "Daily", "Conference", "Conference", "Daily", "Standup", "Conference", "Daily" }, fetched.Select(a => a.DisplayName));
         Assert.Equal(Local(17, 15), fetched[0].StartTime);
     }

@@ -18,10 +18,7 @@ public class ExchangeServicePortTypeClient
 {
     public ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress)
     {
-        Endpoint = remoteAddress;
     }
-
-    public EndpointAddress Endpoint { get; }
 
     public ClientCredentials ClientCredentials { get; } = new();
 
@@ -168,12 +165,12 @@ public class CalendarViewType
 
 public enum DistinguishedFolderIdNameType { calendar }
 
-public enum DefaultShapeNamesType { IdOnly, Default, AllProperties }
+public enum DefaultShapeNamesType { AllProperties }
 
-public enum ItemQueryTraversalType { Shallow, Deep }
+public enum ItemQueryTraversalType { Shallow }
 
-public enum DateTimePrecisionType { Default, Seconds, Milliseconds }
+public enum DateTimePrecisionType { Default }
 
-public enum ResponseClassType { Success, Warning, Error }
+public enum ResponseClassType { Success, Error }
 
 public enum ResponseCodeType { NoError, ErrorAccessDenied }

@@ -2,14 +2,15 @@
 // only the members the plug-ins call. Requests are answered from a JSON calendar store, the file named by the
 // environment variable GOOGLE_CALENDAR_STORE_FILE, as the server answers them:
 //   { "token": "<the access token it takes>", "pageSize": 250,
-//     "colors": { "<colour id>": { "background": "#RRGGBB", "foreground": "#RRGGBB" } },
+//     "colors": { "<colour id>": { "background": "#RRGGBB" } },
 //     "calendars": [ { "id": "...", "summary": "...", "description": "...", "colorId": "1", "backgroundColor": "#RRGGBB",
 //                      "events": [ { "id": "...", "summary": "...", "location": "...", "description": "...",
 //                                    "start": { "dateTime": "2026-12-16T09:00:00+01:00" } or { "date": "2026-12-16" },
 //                                    "end": { ... }, "recurrence": [ "RRULE:FREQ=DAILY;COUNT=3" ] } ] } ] }
 // A request whose credential holds another access token gets 401, an unknown calendar 404. Event lists keep the
-// events that overlap [TimeMin, TimeMax), with recurring events (FREQ DAILY or WEEKLY, with COUNT or UNTIL) expanded
-// into their instances when SingleEvents is set, in pages of pageSize named by NextPageToken.
+// events that overlap [TimeMin, TimeMax), with recurring events (FREQ DAILY or WEEKLY, with COUNT or UNTIL; any other
+// FREQ is refused) expanded into their instances, in pages of pageSize named by NextPageToken. A calendar-list entry
+// without a backgroundColor of its own has its colour id's background, as the server sends it.
 using System.Globalization;
 using System.Net;
 using System.Text.Json;
@@ -75,14 +76,13 @@ namespace Google.Apis.Calendar.v3
             {
                 var calendar = service.Calendar(calendarId);
                 var events = calendar.GetProperty("events").EnumerateArray()
-                    .SelectMany(e => SingleEvents == true ? Instances(e) : new[] { ToEvent(e, null) })
+                    .SelectMany(Instances)
                     .Where(e => (TimeMaxDateTimeOffset == null || Start(e) < TimeMaxDateTimeOffset) && (TimeMinDateTimeOffset == null || End(e) > TimeMinDateTimeOffset))
                     .ToList();
                 var pageSize = service.Store().TryGetProperty("pageSize", out var size) ? size.GetInt32() : 250;
                 var skip = PageToken == null ? 0 : int.Parse(PageToken, CultureInfo.InvariantCulture);
                 return Task.FromResult(new Events
                 {
-                    Summary = calendar.GetProperty("summary").GetString(),
                     Items = events.Skip(skip).Take(pageSize).ToList(),
                     NextPageToken = skip + pageSize < events.Count ? (skip + pageSize).ToString(CultureInfo.InvariantCulture) : null
                 });
@@ -93,7 +93,12 @@ namespace Google.Apis.Calendar.v3
                 if (!e.TryGetProperty("recurrence", out var recurrence))
                     return new[] { ToEvent(e, null) };
                 var rule = recurrence[0].GetString()!["RRULE:".Length..].Split(';').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
-                var step = rule["FREQ"] == "WEEKLY" ? 7 : 1;
+                var step = rule["FREQ"] switch
+                {
+                    "DAILY" => 1,
+                    "WEEKLY" => 7,
+                    var frequency => throw new NotSupportedException($"FREQ={frequency} is not expanded here")
+                };
                 var count = rule.TryGetValue("COUNT", out var c) ? int.Parse(c, CultureInfo.InvariantCulture) : int.MaxValue;
                 var until = rule.TryGetValue("UNTIL", out var u) ? DateTimeOffset.ParseExact(u[..8], "yyyyMMdd", CultureInfo.InvariantCulture).AddDays(1) : DateTimeOffset.MaxValue;
                 return Enumerable.Range(0, Math.Min(count, 1000)).Select(i => ToEvent(e, i * step)).TakeWhile(i => Start(i) < until);
@@ -131,22 +136,23 @@ namespace Google.Apis.Calendar.v3
         {
             public Task<CalendarList> ExecuteAsync() => Task.FromResult(new CalendarList
             {
-                Items = service.Store().GetProperty("calendars").EnumerateArray().Select(ToEntry).ToList()
+                Items = service.Store().GetProperty("calendars").EnumerateArray().Select(c => ToEntry(service, c)).ToList()
             });
         }
 
         public class GetRequest(CalendarService service, string calendarId)
         {
-            public Task<CalendarListEntry> ExecuteAsync() => Task.FromResult(ToEntry(service.Calendar(calendarId)));
+            public Task<CalendarListEntry> ExecuteAsync() => Task.FromResult(ToEntry(service, service.Calendar(calendarId)));
         }
 
-        private static CalendarListEntry ToEntry(JsonElement c) => new()
+        private static CalendarListEntry ToEntry(CalendarService service, JsonElement c) => new()
         {
             Id = c.GetProperty("id").GetString(),
             Summary = c.GetProperty("summary").GetString(),
             Description = c.TryGetProperty("description", out var d) ? d.GetString() : null,
             ColorId = c.TryGetProperty("colorId", out var id) ? id.GetString() : null,
-            BackgroundColor = c.TryGetProperty("backgroundColor", out var b) ? b.GetString() : null
+            BackgroundColor = c.TryGetProperty("backgroundColor", out var b) ? b.GetString()
+                : id.ValueKind == JsonValueKind.String ? service.Store().GetProperty("colors").GetProperty(id.GetString()!).GetProperty("background").GetString() : null
         };
     }
 
@@ -160,8 +166,7 @@ namespace Google.Apis.Calendar.v3
             {
                 Calendar = service.Store().GetProperty("colors").EnumerateObject().ToDictionary(p => p.Name, p => new ColorDefinition
                 {
-                    Background = p.Value.GetProperty("background").GetString(),
-                    Foreground = p.Value.GetProperty("foreground").GetString()
+                    Background = p.Value.GetProperty("background").GetString()
                 })
             });
         }
@@ -172,7 +177,6 @@ namespace Google.Apis.Calendar.v3.Data
 {
     public class Events
     {
-        public string Summary { get; set; }
         public IList<Event> Items { get; set; }
         public string NextPageToken { get; set; }
     }
@@ -216,6 +220,5 @@ namespace Google.Apis.Calendar.v3.Data
     public class ColorDefinition
     {
         public string Background { get; set; }
-        public string Foreground { get; set; }
     }
 }

@@ -20,12 +20,12 @@ namespace Finkit.ManicTime.Shared.Time
             TimeSpan.FromMinutes(shift.Offset) - TimeSpan.FromDays(shift.Date);
     }
 
-    /// <summary>A date as the host numbers days (yyyyMMdd) or a local time, moved and turned into UTC.</summary>
+    /// <summary>A date as the host numbers days (days since DateTime.MinValue) or a local time, moved and turned into UTC.</summary>
     public readonly struct ManicTimeDate
     {
         private readonly DateTime _localTime;
 
-        public ManicTimeDate(int date) : this(DateTime.ParseExact(date.ToString(CultureInfo.InvariantCulture), "yyyyMMdd", CultureInfo.InvariantCulture))
+        public ManicTimeDate(int date) : this(DateTime.MinValue.AddDays(date))
         {
         }
 
@@ -65,7 +65,7 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
     public static class WindowsDayStartShiftHelper
     {
         public static DateTime AsStartDateTime(int date, TimeSpan dayStartShift) =>
-            DateTime.ParseExact(date.ToString(CultureInfo.InvariantCulture), "yyyyMMdd", CultureInfo.InvariantCulture) + dayStartShift;
+            DateTime.MinValue.AddDays(date) + dayStartShift;
 
         public static DateTime AsEndDateTime(int date, TimeSpan dayStartShift) => AsStartDateTime(date, dayStartShift).AddDays(1);
     }
@@ -152,36 +152,40 @@ namespace Finkit.ManicTime.Common.Win32.COM
         olFolderCalendar = 9
     }
 
+    /// <summary>
+    /// The mail client's category colours, numbered as its own enumeration; the names used here that it doesn't
+    /// hold come after its last value.
+    /// </summary>
     public enum OutlookCategoryColor
     {
-        olCategoryColorNone,
-        olCategoryColorBlack,
-        olCategoryColorBlue,
+        olCategoryColorNone = 0,
+        olCategoryColorRed = 1,
+        olCategoryColorOrange = 2,
+        olCategoryColorPeach = 3,
+        olCategoryColorGreen = 5,
+        olCategoryColorOlive = 7,
+        olCategoryColorBlue = 8,
+        olCategoryColorPurple = 9,
+        olCategoryColorSteel = 11,
+        olCategoryColorDarkSteel = 12,
+        olCategoryColorGray = 13,
+        olCategoryColorBlack = 15,
+        olCategoryColorDarkRed = 16,
+        olCategoryColorDarkOrange = 17,
+        olCategoryColorDarkPeach = 18,
+        olCategoryColorDarkYellow = 19,
+        olCategoryColorDarkGreen = 20,
+        olCategoryColorDarkTeal = 21,
+        olCategoryColorDarkOlive = 22,
+        olCategoryColorDarkBlue = 23,
+        olCategoryColorDarkPurple = 24,
+        olCategoryColorDarkMaroon = 25,
         olCategoryColorBrown,
-        olCategoryColorDarkBlue,
-        olCategoryColorDarkGreen,
-        olCategoryColorDarkMaroon,
-        olCategoryColorDarkOlive,
-        olCategoryColorDarkOrange,
-        olCategoryColorDarkPeach,
-        olCategoryColorDarkPurple,
-        olCategoryColorDarkRed,
         olCategoryColorDarkRose,
         olCategoryColorDarkSlate,
-        olCategoryColorDarkSteel,
-        olCategoryColorDarkTeal,
-        olCategoryColorDarkYellow,
-        olCategoryColorGray,
-        olCategoryColorGreen,
-        olCategoryColorOlive,
-        olCategoryColorOrange,
-        olCategoryColorPeach,
         olCategoryColorPink,
-        olCategoryColorPurple,
-        olCategoryColorRed,
         olCategoryColorRose,
         olCategoryColorSilver,
-        olCategoryColorSteel,
         olCategoryColorTan
     }
 }

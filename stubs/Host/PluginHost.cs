@@ -23,9 +23,13 @@ public sealed class PluginHost : IDisposable
 {
     private readonly ServiceProvider _services;
 
-    public PluginHost(Assembly pluginAssembly, string assemblyDir, string contentDir, string dataDir)
+    /// <param name="settings">Host settings that hold before the plug-in loads.</param>
+    public PluginHost(Assembly pluginAssembly, string assemblyDir, string contentDir, string dataDir,
+        IEnumerable<KeyValuePair<string, object>> settings = null)
     {
         Settings = new GlobalAppSettings(dataDir);
+        foreach (var (key, value) in settings ?? [])
+            Settings.Set(key, value);
         PluginContext = new PluginContext(pluginAssembly.GetName().Name, assemblyDir, contentDir, Registry);
         var services = new ServiceCollection();
         services.AddLogging();
@@ -73,7 +77,7 @@ public sealed class PluginHost : IDisposable
                     var timelineClass = types.Single(t => t.IsSubclassOf(typeof(Timeline)));
                     Registry.RegisterTimeline(timelineType);
                     Registry.TimelineFactories[timelineType.Name] = () => (Timeline)Activator.CreateInstance(timelineClass, timelineType,
-                        timelineType.Name, timelineType.Name, (Func<Timeline, string>)(t => t.TimelineType.GetDefaultDisplayName()));
+                        timelineType.Name, timelineType.Name, timelineType.GetTimelineDisplayName);
                 }
                 else if (property.GetValue(plugin) is ActivityType activityType)
                     Registry.EntityFactories[activityType.Name] = activityType.Create;
@@ -114,10 +118,12 @@ public sealed class PluginHost : IDisposable
     }
 
     /// <summary>A timeline of a registered type, as the host makes one from its store.</summary>
-    public Timeline CreateTimeline(string timelineTypeName)
+    public Timeline CreateTimeline(string timelineTypeName) => CreateTimeline(Registry, timelineTypeName, timelineTypeName);
+
+    private static Timeline CreateTimeline(Registry registry, string sourceTypeName, string timelineTypeName)
     {
-        var timeline = Registry.TimelineFactories[timelineTypeName]();
-        timeline.SourceTypeName = timelineTypeName;
+        var timeline = registry.TimelineFactories[timelineTypeName]();
+        timeline.SourceTypeName = sourceTypeName;
         timeline.DataKind = DataKind.Access;
         timeline.TimelineKind = TimelineKind.Event;
         return timeline;
@@ -161,12 +167,7 @@ public sealed class PluginHost : IDisposable
 
     private sealed class TimelineFactory(Registry registry) : ITimelineFactory
     {
-        public Timeline Create(string sourceTypeName, string timelineTypeName)
-        {
-            var timeline = registry.TimelineFactories[timelineTypeName]();
-            timeline.SourceTypeName = sourceTypeName;
-            return timeline;
-        }
+        public Timeline Create(string sourceTypeName, string timelineTypeName) => CreateTimeline(registry, sourceTypeName, timelineTypeName);
     }
 
     private sealed class HostPE : IPE

@@ -69,6 +69,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             Name = name;
             GetDefaultDisplayName = () => displayName;
+            GetTimelineDisplayName = getTimelineDisplayName;
         }
 
         public TimelineType(global::ManicTime.Application.Plugins.PluginContext.Context.IPluginContext pluginContext, string name)
@@ -77,18 +78,14 @@ namespace Finkit.ManicTime.Plugins.Timelines
         }
 
         public string Name { get; }
-        public bool AllowMultipleInstances { get; private set; }
         public List<string> DataSources { get; } = new();
         public Func<string> GetDefaultDisplayName { get; set; }
+        public Func<Timeline, string> GetTimelineDisplayName { get; }
         public Func<bool> IsLoginRequired { get; set; }
         public Func<Timeline, DateTime?> GetStartTime { get; set; }
         public event Func<NewTimelinePageViewPartArgs, Task> NewTimelinePageViewPart;
 
-        public TimelineType WithAllowMultipleInstances(bool allow)
-        {
-            AllowMultipleInstances = allow;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allow) => this;
     }
 
     public interface ITimelineEditorWindow
@@ -224,15 +221,11 @@ namespace Finkit.ManicTime.Shared.Plugins.ComponentModel
     public class SourceType(string name, Func<string> getDisplayName, int order)
     {
         public string Name { get; } = name;
-        public Func<string> GetDisplayName { get; } = getDisplayName;
-        public int Order { get; } = order;
-        public string HelpTopic { get; private set; }
-        public string Icon32Path { get; private set; }
-        public Func<string> GetDescription { get; private set; }
 
-        public SourceType WithHelpTopic(string helpTopic) { HelpTopic = helpTopic; return this; }
-        public SourceType WithIcon32Path(string path) { Icon32Path = path; return this; }
-        public SourceType WithGetDescription(Func<string> getDescription) { GetDescription = getDescription; return this; }
+        // The host shows these in its list of sources; nothing here reads them.
+        public SourceType WithHelpTopic(string helpTopic) => this;
+        public SourceType WithIcon32Path(string path) => this;
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 }
 

@@ -11,7 +11,6 @@ public class AutomaticDestination
 {
     public AutomaticDestination(byte[] rawBytes, string sourceFile)
     {
-        SourceFile = sourceFile;
         foreach (var line in Encoding.UTF8.GetString(rawBytes).Split('\n'))
         {
             var columns = line.TrimEnd('\r').Split('\t');
@@ -24,8 +23,6 @@ public class AutomaticDestination
             });
         }
     }
-
-    public string SourceFile { get; }
 
     public List<DestListEntry> DestListEntries { get; } = new();
 }

@@ -91,11 +91,9 @@ public sealed class ControlType
         ProgrammaticName = programmaticName;
     }
 
-    public string ProgrammaticName { get; }
+    private string ProgrammaticName { get; }
 
     internal static ControlType ByName(string name) => All.FirstOrDefault(t => t.ProgrammaticName == name) ?? Custom;
-
-    public override string ToString() => ProgrammaticName;
 }
 
 public sealed class AutomationPattern
