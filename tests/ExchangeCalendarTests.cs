@@ -74,10 +74,12 @@ public class ExchangeCalendarTests : IDisposable
     {
         var timeline = SignedIn();
         var day = LoadDay(timeline).Results[timeline].Activities;
-        Assert.Equal(new[] { (Local(10), Local(10) + TimeSpan.FromMinutes(30)), (Local(8), Local(11)) }, day.Select(a => (a.StartTime, a.EndTime)));
+        Assert.Equal(new[] { (Local(10), Local(10) + TimeSpan.FromMinutes(30)), (Local(8), Local(11)), (Day, Day.AddDays(1)) }, day.Select(a => (a.StartTime, a.EndTime)));
 
-        var fetched = _host.ActivityFetcher.Enumerate(timeline, DayNumber, DayNumber + 1).ToArray();
-        Assert.Equal(new[] { "Standup (Room 1)", "Review" }, fetched.Select(a => a.DisplayName));
+        Assert.Equal(new[] { "Standup (Room 1)", "Review", "Off" }, _host.ActivityFetcher.Enumerate(timeline, DayNumber, DayNumber).Select(a => a.DisplayName));
+        var fetched = _host.ActivityFetcher.Enumerate(timeline, DayNumber - 1, DayNumber).ToArray();
+        Assert.Equal(new[] { "Call", "Dentist", "Standup (Room 1)", "Review", "Off" }, fetched.Select(a => a.DisplayName));
+        Assert.Equal((Day.AddDays(-1), Day), (fetched[1].StartTime, fetched[1].EndTime));
     }
 
     [Fact]
@@ -85,7 +87,7 @@ public class ExchangeCalendarTests : IDisposable
     {
         var timeline = _host.CreateTimeline(ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
         Assert.Null(LoadDay(timeline).Results[timeline]);
-        Assert.Empty(_host.ActivityFetcher.Enumerate(timeline, DayNumber, DayNumber + 1));
+        Assert.Empty(_host.ActivityFetcher.Enumerate(timeline, DayNumber, DayNumber));
         var (results, error) = LoadDay();
         Assert.Empty(results);
         Assert.IsType<ArgumentException>(error);
@@ -136,7 +138,7 @@ public class ExchangeCalendarTests : IDisposable
         timeline.AccessToken = "old";
         _host.Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(timeline);
 
-        Assert.Equal(2, Import(timeline).Length);
+        Assert.Equal(3, Import(timeline).Length);
         var saved = (ExchangeCalendarTimeline)Assert.Single(_host.MessageClient.Saved);
         Assert.Equal("token-1", saved.AccessToken);
         Assert.True(DateTimeOffset.Parse(saved.ValidUntilUtc) > DateTimeOffset.UtcNow.AddMinutes(30));
@@ -164,7 +166,7 @@ public class ExchangeCalendarTests : IDisposable
         var api = _host.Services.GetRequiredService<DataAccessApi>();
         Assert.Equal(new[] { "cal-1", "cal-2" }, (await api.GetCalendars("token-1")).Select(c => c.Id));
         var items = await api.GetCalendarItemsForCalendar("token-1", "cal-1", Local(0), Local(0, 17)).ToArrayAsync();
-        Assert.Equal(new[] { "e1", "e2" }, items.Select(i => i.Id));
+        Assert.Equal(new[] { "e1", "e2", "e5" }, items.Select(i => i.Id));
         await Assert.ThrowsAsync<HttpRequestException>(() => api.GetCalendars("wrong"));
     }
 }

@@ -60,10 +60,11 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 
             var currentShift = DayStartShift.Current;
             // When the day start shift moves the date forward, the window starts one day earlier
-            // so events before the shifted start of the first day are still fetched; both ends are
-            // moved by the shift offset in minutes before converting to UTC.
+            // so events before the shifted start of the first day are still fetched, and ends at the
+            // shifted end of endDate; both ends are moved by the shift offset in minutes before
+            // converting to UTC.
             var fromDate = new ManicTimeDate(startDate).AddDays(currentShift.Date > 0 ? -1 : 0).AddMinutes(currentShift.Offset).ToUtc();
-            var toDate = new ManicTimeDate(endDate).AddMinutes(currentShift.Offset).ToUtc();
+            var toDate = new ManicTimeDate(endDate).AddDays(currentShift.Date > 0 ? 0 : 1).AddMinutes(currentShift.Offset).ToUtc();
 
             var bulkActivities = _office365CalendarService.GetActivities(_credentials, fromDate, toDate);
 

@@ -171,6 +171,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (item.IsAllDayEvent)
                     if (from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime()) continue;
 
+                // The widened query also returns timed items wholly outside the shown range; they are left out.
+                if (!item.IsAllDayEvent && (item.End.ToClockLocalTime() <= from || item.Start.ToClockLocalTime() >= to)) continue;
+
                 var activity = getNewActivity();
                 activity.SourceId = item.ItemId.Id;
                 activity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location) ? "" : " (" + item.Location + ")") +

@@ -62,7 +62,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// The signed-in account's events between the two UTC times as activities, from the calendars
-        /// picked without a timeline, in one group.
+        /// picked without a timeline, in one group. Each day of the window is made as the day view makes it.
         /// </summary>
         public Activity[] GetActivities(Office365Credentials credentials, DateTime fromUtc, DateTime toUtc)
         {
@@ -70,8 +70,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var to = toUtc.ToLocalTime();
             var calendars = GetSelectedCalendarsWithItems(from, to).ToArrayAsync().Result;
             var timeZone = GetTimezoneSetting().Result;
-            return calendars.ToActivities(() => new SingleGroupActivity(), () => new Group(), from, to,
-                (TimeSpan)DayStartShift.Current, timeZone, true);
+            var activities = new List<Activity>();
+            for (var day = from; day < to; day = day.AddDays(1))
+                activities.AddRange(calendars.ToActivities(() => new SingleGroupActivity(), () => new Group(), day,
+                    day.AddDays(1) < to ? day.AddDays(1) : to, (TimeSpan)DayStartShift.Current, timeZone, true));
+            return activities.ToArray();
         }
 
         public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null)
