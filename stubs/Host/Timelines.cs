@@ -83,6 +83,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public Func<Timeline, string> GetTimelineDisplayName { get; }
         public Func<bool> IsLoginRequired { get; set; }
         public Func<Timeline, DateTime?> GetStartTime { get; set; }
+        /// <summary>
+        /// Raised by the host's new-timeline page; the views added to the page get the timeline being
+        /// edited as their DataContext.
+        /// </summary>
         public event Func<NewTimelinePageViewPartArgs, Task> NewTimelinePageViewPart;
 
         public TimelineType WithAllowMultipleInstances(bool allow) => this;
