@@ -167,14 +167,7 @@ public static class OutlookCalendarImporter
 
             foreach (var outlookCalendar in outlookCalendars)
             {
-                object events;
-
-                // A calendar without an id means the default calendar folder of the MAPI
-                // namespace.
-                if (outlookCalendar.OutlookCalendarId == null)
-                    events = InvokeHelper(exNameSpace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, OlDefaultFolders.olFolderCalendar);
-                else
-                    events = InvokeHelper(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
+                object events = GetCalendarFolder(session, exNameSpace, outlookCalendar);
 
                 var items = InvokeHelper(events, "Items", System.Reflection.BindingFlags.InvokeMethod);
 
@@ -342,6 +335,16 @@ public static class OutlookCalendarImporter
         }
     }
 
+    private static object GetCalendarFolder(object session, object exNameSpace, OutlookCalendar outlookCalendar)
+    {
+        // A calendar without an id means the default calendar folder of the MAPI
+        // namespace.
+        if (outlookCalendar.OutlookCalendarId == null)
+            return InvokeHelper(exNameSpace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, OlDefaultFolders.olFolderCalendar);
+        else
+            return InvokeHelper(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
+    }
+
     /// <summary>
     /// When the calendars' data starts: the start of their earliest event, null when they have none.
     /// </summary>
@@ -358,9 +361,7 @@ public static class OutlookCalendarImporter
 
             foreach (var outlookCalendar in outlookCalendars)
             {
-                object events = outlookCalendar.OutlookCalendarId == null
-                    ? InvokeHelper(exNameSpace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, OlDefaultFolders.olFolderCalendar)
-                    : InvokeHelper(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
+                object events = GetCalendarFolder(session, exNameSpace, outlookCalendar);
                 var items = InvokeHelper(events, "Items", System.Reflection.BindingFlags.InvokeMethod);
                 InvokeHelper(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
 

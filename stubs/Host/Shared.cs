@@ -56,9 +56,8 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             _registry.RegisterTimelineFactory(timelineType.Name, () =>
             {
                 var timeline = create();
-                DateTime? lastRefresh = null;
-                setRefreshTimeline(timeline, () => { lastRefresh = DateTime.Now; return Task.CompletedTask; });
-                setGetLastRefreshTime(timeline, () => lastRefresh);
+                setRefreshTimeline(timeline, () => Task.CompletedTask);
+                setGetLastRefreshTime(timeline, () => null);
                 setCurrentDownloadProgress(timeline, _ => { });
                 setGetEarliestDataTimestamp(timeline, () => null);
                 setGetLatestDataTimestamp(timeline, () => null);
