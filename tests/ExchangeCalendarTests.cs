@@ -91,6 +91,13 @@ public class ExchangeCalendarTests : IDisposable
         var (results, error) = LoadDay();
         Assert.Empty(results);
         Assert.IsType<ArgumentException>(error);
+
+        var refused = SignedIn();
+        refused.AccessToken = "wrong";
+        _host.Services.GetRequiredService<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(refused);
+        (results, error) = LoadDay(refused);
+        Assert.Null(results[refused]);
+        Assert.IsType<HttpRequestException>(error);
     }
 
     [Fact]
@@ -143,6 +150,7 @@ public class ExchangeCalendarTests : IDisposable
         Assert.Equal("token-1", saved.AccessToken);
         Assert.True(DateTimeOffset.Parse(saved.ValidUntilUtc) > DateTimeOffset.UtcNow.AddMinutes(30));
         Assert.Equal(tokenCache, saved.SerializedTokenCache);
+        Assert.Equal(nameof(Office365Authentication), saved.SerializedTokenCacheFormat);
     }
 
     [Fact]

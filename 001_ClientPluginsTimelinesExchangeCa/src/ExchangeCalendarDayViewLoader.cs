@@ -81,11 +81,20 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     var fromDate = new ManicTimeDate(fromLocalTime).AddDays(currentShift.Date > 0 ? -1 : 0).AddMinutes(currentShift.Offset).ToUtc();
                     var toDate = new ManicTimeDate(toLocalTime).AddMinutes(currentShift.Offset).ToUtc();
 
-                    var bulkActivities = _office365CalendarService.GetActivities(_credentials, fromDate, toDate);
+                    Activity[] bulkActivities;
+                    try
+                    {
+                        bulkActivities = _office365CalendarService.GetActivities(_credentials, fromDate, toDate);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed fetch is reported for every timeline, with a null result and the exception.
+                        onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>(viewResultByTimeline), ex);
+                        return;
+                    }
 
                     // One fetch serves every timeline: each gets a result with the same activity
-                    // list and no folders. Exceptions from the fetch are not caught here, so the
-                    // callback is not reached if it throws.
+                    // list and no folders.
                     onLoadComplete(
                             timelines.ToDictionary(
                                     timeline => timeline,

@@ -59,8 +59,9 @@ public class Office365Authentication
                 .Build();
             
             // Registered before GetAccountsAsync so the stored cache is loaded before accounts are
-            // listed.
+            // listed, and changes made by the silent call are serialized into m_tokenCache.
             client.UserTokenCache.SetBeforeAccess(TokenCacheBeforeAccess);
+            client.UserTokenCache.SetAfterAccess(TokenCacheAfterAccess);
             var legacyCachedUsers = await client.GetAccountsAsync().ConfigureAwait(false);
             
             // With no cached account FirstOrDefault gives null, MSAL throws
@@ -68,10 +69,6 @@ public class Office365Authentication
             var result = await client.AcquireTokenSilent(AuthenticationConstants.GraphScopes, legacyCachedUsers.FirstOrDefault())
                 .ExecuteAsync().ConfigureAwait(false);
             
-            // Registered only after the silent call, so changes made by that call are not
-            // serialized into m_tokenCache.
-            client.UserTokenCache.SetAfterAccess(TokenCacheAfterAccess);
-                
             m_globalCredentials.SetGlobalCredentials(result, m_tokenCache, nameof(Office365Authentication));
         }
         catch (Exception ex)

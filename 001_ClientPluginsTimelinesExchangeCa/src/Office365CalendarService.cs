@@ -138,11 +138,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // byte.
             timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(x => (int) x).ToArray();
 
+            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
+
             // Blocks on the save and copies back the returned timestamp so the in-memory timeline
             // matches the stored one for later saves.
             var result = globTimelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
             timeline.Timestamp = result.Timestamp;
-            timeline.SerializedTokenCacheFormat = globCredentials.SerializedTokenCacheFormat;
         }
     }
 }

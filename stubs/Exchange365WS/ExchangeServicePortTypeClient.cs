@@ -14,13 +14,18 @@ using System.Text.Json;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi.Exchange365WS;
 
-public class ExchangeServicePortTypeClient
+public class ExchangeServicePortTypeClient : IDisposable
 {
     public ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress)
     {
     }
 
     public ClientCredentials ClientCredentials { get; } = new();
+
+    /// <summary>Closes the client; the mailbox is read per call, so no channel stays open.</summary>
+    public void Dispose()
+    {
+    }
 
     public FindItemResponse FindItem(FindItemRequest request)
     {

@@ -37,7 +37,7 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType TimelineType { get; }
         public string DefaultDisplayName => _getDefaultDisplayName(this);
-        public ConcurrentDictionary<string, object> Properties { get; } = new();
+        public ConcurrentDictionary<string, object> Properties { get; private set; } = new();
         public string TimelineKey { get; set; } = Guid.NewGuid().ToString();
         public string DisplayName { get; set; }
         public DataKind DataKind { get; set; }
@@ -54,6 +54,14 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public T GetPropertyValueOrDefault<T>(string key) =>
             Properties.TryGetValue(key, out var value) && value is T typed ? typed : default;
+
+        /// <summary>The timeline as it is now, kept apart from later changes (as the host's store keeps a save).</summary>
+        internal Timeline Copy()
+        {
+            var copy = (Timeline)MemberwiseClone();
+            copy.Properties = new(Properties);
+            return copy;
+        }
     }
 
     /// <summary>A kind of timeline a plug-in adds, with what the host asks of it.</summary>
@@ -280,17 +288,18 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
 
 namespace Finkit.ManicTime.Client.Timelines.Messaging
 {
-    /// <summary>Saves a timeline to the host's store, giving it a new timestamp.</summary>
+    /// <summary>Saves a copy of a timeline to the host's store, giving it a new timestamp.</summary>
     public class TimelinesMessageClient
     {
         public List<Timeline> Saved { get; } = new();
 
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
+            var saved = timeline.Copy();
+            saved.Timestamp++;
             lock (Saved)
-                Saved.Add(timeline);
-            timeline.Timestamp++;
-            return Task.FromResult(timeline);
+                Saved.Add(saved);
+            return Task.FromResult(saved);
         }
     }
 }

@@ -20,7 +20,7 @@ public class ExchangeCalendarService
 
         var endpoint = new EndpointAddress(url);
 
-        var service = new ExchangeServicePortTypeClient(binding, endpoint);
+        using var service = new ExchangeServicePortTypeClient(binding, endpoint);
         service.ClientCredentials.UserName.UserName = username;
         service.ClientCredentials.UserName.Password = password;
 

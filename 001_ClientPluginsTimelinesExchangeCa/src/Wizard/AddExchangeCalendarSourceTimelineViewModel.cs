@@ -439,10 +439,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// </summary>
         protected override void OnCancel()
         {
-            if (m_cancellationTokenSource != null)
+            // Read once: Connect's finally may clear the field on another thread meanwhile.
+            var cancellationTokenSource = m_cancellationTokenSource;
+            if (cancellationTokenSource != null)
             {
-                m_cancellationTokenSource.Cancel();
-                m_cancellationTokenSource.Dispose();
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
