@@ -71,13 +71,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 await GetColorsCollection(timelineKey);
             }
 
-            var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
             return await service.GetCalendarEventsAsync(from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
             var calendarList = await service.GetCalendarListAsync();
             var googleCalendarListItems = calendarList.Items.Select(ToGoogleListItem);
             return googleCalendarListItems.ToArray();
@@ -85,7 +85,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task GetColorsCollection(string timelineKey)
         {
-            var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            using var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
             var colors = await service.GetColorsAsync();
 
             _calendarColors = colors;

@@ -20,7 +20,7 @@ using Google.Apis.Services;
 
 namespace Google.Apis.Calendar.v3
 {
-    public class CalendarService
+    public class CalendarService : IDisposable
     {
         private readonly BaseClientService.Initializer _initializer;
 
@@ -30,6 +30,11 @@ namespace Google.Apis.Calendar.v3
             Events = new EventsResource(this);
             CalendarList = new CalendarListResource(this);
             Colors = new ColorsResource(this);
+        }
+
+        /// <summary>Requests read the store per call, so there is no connection to release.</summary>
+        public void Dispose()
+        {
         }
 
         public EventsResource Events { get; }

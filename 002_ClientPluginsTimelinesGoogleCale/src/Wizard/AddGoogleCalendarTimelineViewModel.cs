@@ -137,7 +137,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // An edited timeline skips authorization and loads its calendars under its own
                 // TimelineKey.
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[Strings.SomeGoogle] : State.EditedTimeline.DisplayName;
-                await LoadCalendars();
+                try
+                {
+                    await LoadCalendars();
+                }
+                catch (Exception e)
+                {
+                    // A failed load reports through Error, as in Authorize.
+                    Error = e;
+                }
             }
             // Authorization is offered only for a new timeline; an edited one keeps the key it was
             // created with.
@@ -148,6 +156,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void Authorize()
         {
+            // A new attempt clears the error of an earlier one.
+            Error = null;
             try
             {
                 IsRefreshing = true;
@@ -223,8 +233,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Every save resets the refresh interval to five minutes, including edits.
             timeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-            // CalendarList must already be loaded here; it is set only by LoadCalendars.
-            var calendarsToShow = CalendarList.Where(calendar => calendar.IsChecked).ToArray();
+            // CalendarList is set only by LoadCalendars; after a failed load there is none, and so no ticked calendar.
+            var calendarsToShow = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(calendar => calendar.IsChecked).ToArray();
             // Saving with no ticked calendar is refused, and the status area is shown again so the
             // error stays visible.
             if (!calendarsToShow.Any())
