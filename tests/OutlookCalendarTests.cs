@@ -20,7 +20,7 @@ public class OutlookCalendarTests : IDisposable
     {
         var type = _host.Registry.TimelineTypes[OutlookCalendarPlugin.TimelineTypeName];
         var timeline = Assert.IsType<OutlookCalendarTimeline>(_host.CreateTimeline(OutlookCalendarPlugin.TimelineTypeName));
-        Assert.Equal(OutlookCalendarPlugin.TimelineTypeName, timeline.DefaultDisplayName);
+        Assert.Equal("ManicTime.Plugin.OutlookCalendar.Name", timeline.DefaultDisplayName);
         Assert.Equal(new[] { OutlookCalendarPlugin.TimelineTypeName }, type.DataSources);
         Assert.False(type.IsLoginRequired());
         Assert.Null(type.GetStartTime(timeline));

@@ -203,10 +203,10 @@ public static class OutlookCalendarImporter
 
                     // Timed appointments are kept only if they overlap [from, to] and have
                     // positive length, so a zero-length item is dropped even inside the range.
-                    // All-day appointments are kept when their unshifted start falls on or before
-                    // the day start of 'from' under dayStartShift. && binds tighter than ||, so
-                    // the two branches are alternatives.
-                    if (!allDayEvent && (start <= to && end >= from && start < end) || allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift))
+                    // All-day appointments are kept when their unshifted start falls on or before,
+                    // and their end after, the day start of 'from' under dayStartShift. && binds
+                    // tighter than ||, so the two branches are alternatives.
+                    if (!allDayEvent && (start <= to && end >= from && start < end) || allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(end) > from.AsStartDate(dayStartShift))
                     {
                         string subject = InvokeHelper(item, "Subject", System.Reflection.BindingFlags.GetProperty).ToString();
                         string location = InvokeHelper(item, "Location", System.Reflection.BindingFlags.GetProperty).ToString();

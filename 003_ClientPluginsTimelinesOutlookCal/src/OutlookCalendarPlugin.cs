@@ -31,8 +31,8 @@ public class OutlookCalendarPlugin
 
         timelineType.DataSources.Add(TimelineTypeName);
 
-        // The default display name is the type name string itself.
-        timelineType.GetDefaultDisplayName = () => timelineType.Name;
+        // The default display name is the translated plug-in name.
+        timelineType.GetDefaultDisplayName = () => translator.GetTranslation(PluginName);
 
         timelineType.IsLoginRequired = () => false;
 
