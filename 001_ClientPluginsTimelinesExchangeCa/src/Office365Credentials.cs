@@ -71,11 +71,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// <param name="serializedTokenCacheFormat">Token Cache Format</param>
         public void SetGlobalCredentials(AuthenticationResult authResult, byte[] serializedTokenCache, string serializedTokenCacheFormat)
         {
-            DateTimeOffset expirationDate = authResult.ExpiresOn;
-
             // Expiry is normalised to UTC so later comparisons against the current UTC time agree
             // regardless of the offset the result carries.
-            ValidUntilUtc = expirationDate.ToUniversalTime();
+            ValidUntilUtc = authResult.ExpiresOn.ToUniversalTime();
             AccessToken = authResult.AccessToken;
             SerializedTokenCache = serializedTokenCache;
             Email = authResult.Account.Username;

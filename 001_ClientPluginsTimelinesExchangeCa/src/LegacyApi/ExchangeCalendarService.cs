@@ -32,8 +32,7 @@ public class ExchangeCalendarService
             MaxEntriesReturnedSpecified = true
         };
 
-        var response = GetCalendarItems(service, viewType);
-        return response;
+        return GetCalendarItems(service, viewType);
     }
 
     private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient service, CalendarViewType viewType)

@@ -202,11 +202,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     State.EditedTimeline.DisplayName :
                     Translation.Current["ADD_O365CALENDAR_SOURCE_WIZARD_SIDEBAR"];
 
-                var updateInterval = State.EditedTimeline.UpdateInterval;
-                var updateIntervalSeconds = updateInterval.TotalSeconds;
                 // Invariant culture keeps the text parseable by int.TryParse later. An interval of
                 // 5 minutes becomes "300".
-                UpdateInterval = updateIntervalSeconds.ToString(CultureInfo.InvariantCulture);
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
 
                 var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
@@ -234,8 +232,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
-            var calendarListTask = m_office365CalendarService.GetCalendarViewModelItems();
-            CalendarList = await calendarListTask.ConfigureAwait(true);
+            CalendarList = await m_office365CalendarService.GetCalendarViewModelItems().ConfigureAwait(true);
 
             // Calendars saved on the edited timeline are checked again. Saved ids missing from the
             // fetched list are ignored.
