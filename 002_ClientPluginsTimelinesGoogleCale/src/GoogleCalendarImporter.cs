@@ -34,11 +34,11 @@ public class GoogleCalendarImporter(
             group.Color = calendarEventGroup.Color;
             
             return calendarEventGroup.CalendarEvents
-                .Where(@params => @params.IsAllDay
-                                  || @params.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift)
+                .Where(calendarEvent => calendarEvent.IsAllDay
+                                  || calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift)
                                   &&
-                                  @params.EndTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
-                .Select(@params => SelectActivity(@params, group));
+                                  calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
+                .Select(calendarEvent => SelectActivity(calendarEvent, group));
 
             Activity SelectActivity(CalendarEvent calendarEvent, Group group)
             {

@@ -79,16 +79,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             using var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
             var calendarList = await service.GetCalendarListAsync();
-            var googleCalendarListItems = calendarList.Items.Select(ToGoogleListItem);
-            return googleCalendarListItems.ToArray();
+            return calendarList.Items.Select(ToGoogleListItem).ToArray();
         }
 
         private async Task GetColorsCollection(string timelineKey)
         {
             using var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
-            var colors = await service.GetColorsAsync();
-
-            _calendarColors = colors;
+            _calendarColors = await service.GetColorsAsync();
         }
 
         private async Task<CalendarService> GetCalendarService(string timelineKey)

@@ -9,13 +9,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             ValidationResult result = new ValidationResult(true, null);
             
-            object inputType = value;
+            object input = value;
             // Null is treated as an empty string, so ToString below never runs on null, and null
             // falls into the length check.
-            if (value == null) inputType = string.Empty;
+            if (value == null) input = string.Empty;
 
             // A string form of exactly 3 characters still takes this branch.
-            if (inputType.ToString().Length <= 3)
+            if (input.ToString().Length <= 3)
             {
                 result = new ValidationResult(false, "Bigger than 3 symbols value expected");
             }

@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// A fresh key per page instance; a new timeline stores it as TimelineKey, and the same key
         /// is used to fetch credentials and calendars, so both calls must see this one value.
         /// </summary>
-        private readonly string applicationId = Guid.NewGuid().ToString();
+        private readonly string timelineKey = Guid.NewGuid().ToString();
 
         public DelegateCommand AuthorizeCommand { get; private set; }
 
@@ -204,7 +204,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // CompleteAndClose touches bound properties, so it is marshalled back to the UI
             // thread; the worker task only waits on that call.
-            return await Task.Factory.StartNew(GetCredential);
+            return await Task.Factory.StartNew(CompleteAndCloseOnUiThread);
         }
 
         private bool CompleteAndClose()
@@ -220,7 +220,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 timeline = (GoogleCalendarTimeline)timelineFactory.Create(
                     TimelineSourceTypes.GoogleCalendar,
                     TimelineSourceTypes.GoogleCalendar);
-                timeline.TimelineKey = applicationId;
+                timeline.TimelineKey = timelineKey;
                 // The source address is set to an empty string because calendar access goes
                 // through the stored key, not an address.
                 timeline.SourceAddress = "";
@@ -278,7 +278,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task<bool> GetUserCredentials(CancellationToken token)
         {
-            userCredential = await googleCalendarService.GetCredentialsAsync(applicationId, token);
+            userCredential = await googleCalendarService.GetCredentialsAsync(timelineKey, token);
             return userCredential is not null;
         }
 
@@ -288,7 +288,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // For a new timeline, calendars are listed under the key just authorized.
             if (timeline == null)
             {
-                CalendarList = await googleCalendarService.GetCalendarList(applicationId);
+                CalendarList = await googleCalendarService.GetCalendarList(timelineKey);
             }
             else
             {
@@ -310,7 +310,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             CalendarListVisible = true;
         }
 
-        private bool GetCredential()
+        private bool CompleteAndCloseOnUiThread()
         {
             return Application.Current.Dispatcher.Invoke(CompleteAndClose);
         }
