@@ -135,13 +135,13 @@ public static class OutlookCalendarImporter
             object session = InvokeHelper(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
             List<Activity> outlookEvents = new List<Activity>();
             var groups = new OutlookGroups();
-            object exNameSpace = InvokeHelper(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
+            object mapiNamespace = InvokeHelper(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
 
             // If the categories can't be read, grouping by category still works, but every item
             // falls back to its calendar's default group.
             try
             {
-                var cats = (System.Collections.IEnumerable)InvokeHelper(exNameSpace, "Categories", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
+                var cats = (System.Collections.IEnumerable)InvokeHelper(mapiNamespace, "Categories", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
 
                 foreach (var cat in cats)
                 {
@@ -167,9 +167,9 @@ public static class OutlookCalendarImporter
 
             foreach (var outlookCalendar in outlookCalendars)
             {
-                object events = GetCalendarFolder(session, exNameSpace, outlookCalendar);
+                object calendarFolder = GetCalendarFolder(session, mapiNamespace, outlookCalendar);
 
-                var items = InvokeHelper(events, "Items", System.Reflection.BindingFlags.InvokeMethod);
+                var items = InvokeHelper(calendarFolder, "Items", System.Reflection.BindingFlags.InvokeMethod);
 
                 var outlookGroupsUsed = new Dictionary<string, Group>();
 
@@ -276,9 +276,9 @@ public static class OutlookCalendarImporter
                     item = InvokeHelper(restrictedItems, "GetNext", System.Reflection.BindingFlags.InvokeMethod);
                 }
                 Marshal.ReleaseComObject(items);
-                Marshal.ReleaseComObject(events);
+                Marshal.ReleaseComObject(calendarFolder);
             }
-            Marshal.ReleaseComObject(exNameSpace);
+            Marshal.ReleaseComObject(mapiNamespace);
             Marshal.ReleaseComObject(session);
 
             return outlookEvents.ToArray();
@@ -335,12 +335,12 @@ public static class OutlookCalendarImporter
         }
     }
 
-    private static object GetCalendarFolder(object session, object exNameSpace, OutlookCalendar outlookCalendar)
+    private static object GetCalendarFolder(object session, object mapiNamespace, OutlookCalendar outlookCalendar)
     {
         // A calendar without an id means the default calendar folder of the MAPI
         // namespace.
         if (outlookCalendar.OutlookCalendarId == null)
-            return InvokeHelper(exNameSpace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, OlDefaultFolders.olFolderCalendar);
+            return InvokeHelper(mapiNamespace, "GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, OlDefaultFolders.olFolderCalendar);
         else
             return InvokeHelper(session, "GetFolderFromID", System.Reflection.BindingFlags.InvokeMethod, new object[] { outlookCalendar.OutlookCalendarId });
     }
@@ -356,13 +356,13 @@ public static class OutlookCalendarImporter
         {
             outlookApp = GetOutlookApplication();
             object session = InvokeHelper(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty, Array.Empty<object>());
-            object exNameSpace = InvokeHelper(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
+            object mapiNamespace = InvokeHelper(outlookApp, "GetNamespace", System.Reflection.BindingFlags.InvokeMethod, new object[] { "MAPI" });
             DateTime? earliest = null;
 
             foreach (var outlookCalendar in outlookCalendars)
             {
-                object events = GetCalendarFolder(session, exNameSpace, outlookCalendar);
-                var items = InvokeHelper(events, "Items", System.Reflection.BindingFlags.InvokeMethod);
+                object calendarFolder = GetCalendarFolder(session, mapiNamespace, outlookCalendar);
+                var items = InvokeHelper(calendarFolder, "Items", System.Reflection.BindingFlags.InvokeMethod);
                 InvokeHelper(items, "Sort", System.Reflection.BindingFlags.InvokeMethod, new object[] { "[Start]", false });
 
                 dynamic item = InvokeHelper(items, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
@@ -374,9 +374,9 @@ public static class OutlookCalendarImporter
                     Marshal.ReleaseComObject(item);
                 }
                 Marshal.ReleaseComObject(items);
-                Marshal.ReleaseComObject(events);
+                Marshal.ReleaseComObject(calendarFolder);
             }
-            Marshal.ReleaseComObject(exNameSpace);
+            Marshal.ReleaseComObject(mapiNamespace);
             Marshal.ReleaseComObject(session);
 
             return earliest;
@@ -405,14 +405,14 @@ public static class OutlookCalendarImporter
             }
 
             outlookApp = Activator.CreateInstance(type);
-            dynamic nMapiNamespace =
+            dynamic mapiNamespace =
                 InvokeHelper(outlookApp, "Session", System.Reflection.BindingFlags.GetProperty);
-            dynamic folders = InvokeHelper(nMapiNamespace, "Folders", System.Reflection.BindingFlags.GetProperty);
+            dynamic folders = InvokeHelper(mapiNamespace, "Folders", System.Reflection.BindingFlags.GetProperty);
 
             var calendars = new List<OutlookCalendarFolder>();
             GetFolders(calendars, "", folders, 0);
 
-            Marshal.ReleaseComObject(nMapiNamespace);
+            Marshal.ReleaseComObject(mapiNamespace);
             Marshal.ReleaseComObject(folders);
 
             return calendars;
@@ -429,7 +429,7 @@ public static class OutlookCalendarImporter
     /// that it recurses only through calendar folders, so nested calendars under a non-calendar
     /// folder deeper than that are not listed.
     /// </summary>
-    private static void GetFolders(List<OutlookCalendarFolder> calendars, string prefix, object root, int maxLvl)
+    private static void GetFolders(List<OutlookCalendarFolder> calendars, string prefix, object root, int level)
     {
         dynamic folder = InvokeHelper(root, "GetFirst", System.Reflection.BindingFlags.InvokeMethod);
 
@@ -452,14 +452,14 @@ public static class OutlookCalendarImporter
                 
                 dynamic subFolders = InvokeHelper(folder, "Folders", System.Reflection.BindingFlags.GetProperty);
 
-                if (folderType == 1 || maxLvl <= 1)
+                if (folderType == 1 || level <= 1)
                 {
                     // recursively go down one lvl
                     GetFolders(
                         calendars, 
                         string.IsNullOrEmpty(prefix) ? displayName.ToString() : prefix + " - " + (displayName != null ? displayName.ToString() : null),
                         subFolders, 
-                        maxLvl + 1);
+                        level + 1);
                 }
 
                 Marshal.ReleaseComObject(subFolders);
