@@ -25,12 +25,11 @@ namespace Plugins.CustomTitle
     {
       // The same instances are registered under their concrete types and, for the title retriever,
       // also as IDocumentRetreiver, so every resolution shares one object.
-      CustomTitleRetreiver customTitleRetreiver;
       var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
 
       // The title retriever is handed the jump-list retriever directly, so it works with the
       // instance the plugin later enables or disables.
-      customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
+      var customTitleRetreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever);
       services.AddSingleton(customTitleRetreiver);
       services.AddSingleton(jumpListRecentFileRetriever);
       services.AddSingleton<IDocumentRetreiver>(customTitleRetreiver);

@@ -240,13 +240,13 @@ namespace Plugins.CustomTitle {
 						// Columns are process, title pattern, document pattern, document
 						// replacement, title replacement; the last three become null when absent
 						// or blank, so a two-column line is a plain regex rule.
-						var lines = l.Split('\t');
+						var columns = l.Split('\t');
 						return new TitleRule {
-							ProcessName = lines[0].Trim(),
-							TitlePattern = lines[1].Trim(),
-							DocumentPattern = GetTrimmedPart(lines, 2),
-							TitleReplacement = GetTrimmedPart(lines, 4),
-							DocumentReplacement = GetTrimmedPart(lines, 3)
+							ProcessName = columns[0].Trim(),
+							TitlePattern = columns[1].Trim(),
+							DocumentPattern = GetTrimmedPart(columns, 2),
+							TitleReplacement = GetTrimmedPart(columns, 4),
+							DocumentReplacement = GetTrimmedPart(columns, 3)
 						};
 					})
 					.ToArray();
