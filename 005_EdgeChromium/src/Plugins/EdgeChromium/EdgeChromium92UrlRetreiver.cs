@@ -112,7 +112,7 @@ public class EdgeChromium92UrlRetreiver : IDocumentRetreiver
 	{
 		// A fresh automation object is built per call, but GetDocument keeps the first one for all
 		// later windows.
-		EdgeChromium92UrlRetreiver.EdgeChromiumAutomation edgeChromiumAutomation = new EdgeChromium92UrlRetreiver.EdgeChromiumAutomation(_loggerFactory);
+		var edgeChromiumAutomation = new EdgeChromiumAutomation(_loggerFactory);
 		try
 		{
 			// The test result is only logged; the retriever is returned whether it passes, fails
@@ -130,7 +130,7 @@ public class EdgeChromium92UrlRetreiver : IDocumentRetreiver
 
 	public DocumentInfo GetDocument(ApplicationInfo application)
 	{
-		if (EdgeChromium92UrlRetreiver.IsChromeTrackable(application.ProcessName, application.ProductMajorPart, application.WindowTitle))
+		if (IsChromeTrackable(application.ProcessName, application.ProductMajorPart, application.WindowTitle))
 		{
 			IntPtr windowHandle = application.WindowHandle;
 			// Set once on the first trackable window and reused afterwards, including for other
@@ -146,7 +146,7 @@ public class EdgeChromium92UrlRetreiver : IDocumentRetreiver
 		return null;
 	}
 
-	private static bool IsChromeTrackable(string processName, int? majorVersion, string windowInfoProcessName)
+	private static bool IsChromeTrackable(string processName, int? majorVersion, string windowTitle)
 	{
 		if (!EdgeChromiumHelper.IsEdgeChromium(processName))
 		{
